@@ -722,7 +722,7 @@ namespace Privoza.SoftwareStatistics.Client
                     RestClient ws = new RestClient();
                     ws.ContentType = "application/json";
                     ws.Timeout = 10000;// in ms
-                    ws.EndPoint = "https://stats.example/softwarestats/softwareservice.svc/addstats?apikey=YOUR_API_KEY";
+                    ws.EndPoint = Environment.GetEnvironmentVariable("PRIVOZA_STATS_ENDPOINT") ?? "https://stats.example/softwarestats/softwareservice.svc/addstats?apikey=YOUR_API_KEY";
                     ws.Method = HttpVerb.POST;
                     ws.PostData = jsonString;
                     ws.MakeRequest();
