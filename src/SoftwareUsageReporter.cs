@@ -356,7 +356,7 @@ namespace Privoza.SoftwareStatistics.Client
 
         User user = new User();
 
-        private SoftwareUsageReporter()
+        public SoftwareUsageReporter()
         {
             softwareTypeNames = new Dictionary<SoftwareType, string>();
             softwareTypeNames.Add(SoftwareType.CADventPlugin, "CVP");
