@@ -46,24 +46,11 @@ namespace Privoza.SoftwareStatistics.StatsService
             thread.Start();
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         void Serve()
         {
             while (true)
             {
-                HttpListenerContext context;
-                try
-                {
-                    context = listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    return; // stopped
-                }
+                var context = listener.GetContext();
                 context.Response.StatusCode = Handle(context.Request);
                 context.Response.Close();
             }
