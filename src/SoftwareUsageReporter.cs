@@ -495,10 +495,13 @@ namespace Privoza.SoftwareStatistics.Client
         {
             // Only one background run at a time; usage added meanwhile stays in the cache until a
             // later call starts another run.
-            if (bw.IsBusy || isChecking)
-                return;
-            isChecking = true;
-            bw.RunWorkerAsync();
+            lock (bw)
+            {
+                if (bw.IsBusy || isChecking)
+                    return;
+                isChecking = true;
+                bw.RunWorkerAsync();
+            }
         }
 
         void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -600,9 +603,14 @@ namespace Privoza.SoftwareStatistics.Client
                 MoveFromCache(ss);
             }
 
-            ss.Write(bs);
-
-            bs.Close();
+            try
+            {
+                ss.Write(bs);
+            }
+            finally
+            {
+                bs.Close();
+            }
             // The file is hidden after each write, matching the user file.
             System.IO.File.SetAttributes(fileName, System.IO.FileAttributes.Hidden);
         }
