@@ -674,33 +674,33 @@ namespace Privoza.SoftwareStatistics.Client
 
         bool Send(SoftwareStats ss)
         {
-            JsonObjectCollection col1 = new JsonObjectCollection("User");
-            col1.Add(new JsonStringValue("Country", user.Country));
-            col1.Add(new JsonStringValue("Email", user.Email));
-            col1.Add(new JsonStringValue("Market", user.Market));
-            col1.Add(new JsonStringValue("UserGuid", user.UserGUID));
+            JsonObjectCollection userObject = new JsonObjectCollection("User");
+            userObject.Add(new JsonStringValue("Country", user.Country));
+            userObject.Add(new JsonStringValue("Email", user.Email));
+            userObject.Add(new JsonStringValue("Market", user.Market));
+            userObject.Add(new JsonStringValue("UserGuid", user.UserGUID));
 
             // With no counts, nothing is posted and false is returned, so LastSendTime is not
             // updated and the next run tries again.
             bool empty = true;
 
-            var col2 = new JsonArrayCollection("Stats");
+            var statsArray = new JsonArrayCollection("Stats");
             foreach (var vs in ss.Items.Values)
             {
                 foreach (var item in vs.items)
                 {
 
-                    var col3 = new JsonObjectCollection();
+                    var statObject = new JsonObjectCollection();
                     // Counts are monthly, so Day is always sent as 0.
-                    col3.Add(new JsonNumericValue("Day", 0));
-                    col3.Add(new JsonStringValue("Feature", item.Key.Name));
-                    col3.Add(new JsonNumericValue("Month", item.Key.Month));
-                    col3.Add(new JsonStringValue("Software", software.Name));
-                    col3.Add(new JsonNumericValue("UsageCount", item.Value));
-                    col3.Add(new JsonStringValue("Version", vs.Version));
-                    col3.Add(new JsonNumericValue("Year", item.Key.Year));
+                    statObject.Add(new JsonNumericValue("Day", 0));
+                    statObject.Add(new JsonStringValue("Feature", item.Key.Name));
+                    statObject.Add(new JsonNumericValue("Month", item.Key.Month));
+                    statObject.Add(new JsonStringValue("Software", software.Name));
+                    statObject.Add(new JsonNumericValue("UsageCount", item.Value));
+                    statObject.Add(new JsonStringValue("Version", vs.Version));
+                    statObject.Add(new JsonNumericValue("Year", item.Key.Year));
 
-                    col2.Add(col3);
+                    statsArray.Add(statObject);
                     empty = false;
                 }
 
@@ -710,20 +710,17 @@ namespace Privoza.SoftwareStatistics.Client
                 return false;
             }
 
-            JsonObjectCollection col4 = new JsonObjectCollection();
-            col4.Add(col2);
-            col4.Add(col1);
+            JsonObjectCollection reportObject = new JsonObjectCollection();
+            reportObject.Add(statsArray);
+            reportObject.Add(userObject);
 
-            JsonArrayCollection col5 = new JsonArrayCollection();
-            col5.Add(col4);
+            JsonArrayCollection reportArray = new JsonArrayCollection();
+            reportArray.Add(reportObject);
 
             JsonUtility.GenerateIndentedJsonText = false;
 
-            JsonObjectCollection col6 = new JsonObjectCollection();
-            col6.Add(col5);
-
             // The body is the array holding a single object with Stats and User.
-            string jsonString = col5.ToString();
+            string jsonString = reportArray.ToString();
             {
                 try
                 {
