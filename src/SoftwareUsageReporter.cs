@@ -376,14 +376,12 @@ namespace Privoza.SoftwareStatistics.Client
         void CreateUser()
         {
             user = new User();
-            Guid guid = Guid.NewGuid();
-            user.UserGUID = guid.ToString();
+            user.UserGUID = Guid.NewGuid().ToString();
             user.Country = RegionUtils.GetCountry();
         }
 
         void ReadUser()
         {
-            var userFile = UserFileName;
             try
             {
                 var userData = (User)Utilities.DeserializeFromXML(UserFileName, user.GetType());
@@ -438,8 +436,7 @@ namespace Privoza.SoftwareStatistics.Client
             get
             {
                 string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var path = appDataPath + "\\Privoza\\Data";
-                return path;
+                return appDataPath + "\\Privoza\\Data";
             }
         }
 
@@ -447,11 +444,9 @@ namespace Privoza.SoftwareStatistics.Client
         {
             get
             {
-                var path = DataFolder;
                 // One stats file for each software name, so the name has to be set before this is
                 // used.
-                var fileName = path + "\\Lind" + software.Name + ".lsf";
-                return fileName;
+                return DataFolder + "\\Lind" + software.Name + ".lsf";
             }
         }
 
@@ -459,9 +454,7 @@ namespace Privoza.SoftwareStatistics.Client
         {
             get
             {
-                var path = DataFolder;
-                var fileName = path + "\\PrivozaUserData.xml";
-                return fileName;
+                return DataFolder + "\\PrivozaUserData.xml";
             }
         }
 
