@@ -369,7 +369,7 @@ namespace Privoza.SoftwareStatistics.Client
             CreateUser();
             ReadUser();
             WriteUser();
-            bw.DoWork += new DoWorkEventHandler(CheckReportAsync);
+            bw.DoWork += new DoWorkEventHandler(bw_DoWork);
             bw.RunWorkerCompleted  += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
         }
 
@@ -566,7 +566,7 @@ namespace Privoza.SoftwareStatistics.Client
             return false;
         }
 
-        void CheckReportAsync(object sender, DoWorkEventArgs e)
+        void bw_DoWork(object sender, DoWorkEventArgs e)
         {
             var fileName = StatsFileName;
             var ss = new SoftwareStats();
